@@ -1,5 +1,8 @@
 using System;
 using Crestron.RAD.Common.Interfaces;
+using Crestron.SimplSharp;
+using AVReceiverSolution;
+using Janus.Crestron.Common;
 
 namespace AVReceiver_Arcam_AVA35_IP
 {
@@ -10,5 +13,14 @@ namespace AVReceiver_Arcam_AVA35_IP
         }
 
         int ITcp.Port => base.Port;
+
+        public void Initialize(IPAddress ipAddress, int port)
+        {
+            ConnectionTransport = new GenericTransport();
+            AVRProtocol protocol = new AVRProtocol(ConnectionTransport, Id, ipAddress.ToString(), port);
+            protocol.StateChange += ProtocolStateChange;
+            DeviceProtocol = protocol;
+            DeviceProtocol.Initialize(DriverData);
+        }
     }
 }

@@ -6,7 +6,6 @@ using Crestron.RAD.Common.Enums;
 using Crestron.RAD.Common.Interfaces;
 using Crestron.RAD.Common.Transports;
 using Crestron.RAD.DeviceTypes.RADAVReceiver;
-using Crestron.RAD.Common.Exceptions;
 using Janus.Crestron.Arcam.AVA_AVP;
 using Janus.Debug;
 
@@ -262,7 +261,13 @@ namespace AVReceiverSolution
         {
             if (args.Zone == 1)
             {
-                FireEvent(AvrStateObjects.SelectAudio, new AudioInput() { AudioInputIs = (AudioConnections)args.Input });
+                foreach (var entry in _audioSourceMap)
+                {
+                    if (entry.Value == (InputSource)args.Input)
+                    {
+                        FireEvent(AvrStateObjects.SelectAudio, new AudioInput() { AudioInputIs = entry.Key });
+                    }
+                }
             }
             else
             {

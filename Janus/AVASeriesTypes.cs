@@ -1,0 +1,90 @@
+using System;
+
+namespace Janus.Crestron.Arcam.AVA_AVP
+{
+    public enum ModelID : ushort
+    {
+        NONE
+    }
+
+    public enum UpmixerMode : byte
+    {
+        UpmixDirect,
+        Upmix51Stereo,
+        Upmix51Movie,
+        Upmix51EFFECT,
+        Upmix51Game,
+        Upmix51SurroundStereo,
+        Upmix71StereoDirect,
+        Upmix71Effect,
+        Upmix71Game,
+        Upmix71Neo6Cinema,
+        Upmix71Neo6Music
+    }
+
+    public enum InputSource : byte
+    {
+        Analog = 1,
+        HDMI_01, HDMI_02, HDMI_03, HDMI_04, HDMI_05, HDMI_06, HDMI_07, HDMI_ARC,
+        Coaxial_01, Coaxial_02, Coaxial_03, Coaxial_04,
+        USB, USB_02, USB_03, USB_04,
+        Bluetooth,
+        VTUNER = 112,
+        Spotify = 113
+    }
+
+    public class ConnectionStatusEventArgs : EventArgs
+    {
+        public bool Connected { get; set; }
+    }
+
+    public class ZoneEventArgs : EventArgs
+    {
+        public byte Zone { get; set; }
+    }
+
+    public class PowerEventArgs : ZoneEventArgs
+    {
+        public byte IsOn { get; set; }
+    }
+
+    public class MuteEventArgs : ZoneEventArgs
+    {
+        public byte IsMuted { get; set; }
+    }
+
+    public class VolumeEventArgs : ZoneEventArgs
+    {
+        public ushort NativeLevel { get; set; }
+    }
+
+    public class InputEventArgs : ZoneEventArgs
+    {
+        public ushort Input { get; set; }
+    }
+
+    public class BassEventArgs : EventArgs
+    {
+        public int DbX10 { get; set; }
+    }
+
+    public class TrebleEventArgs : EventArgs
+    {
+        public int DbX10 { get; set; }
+    }
+
+    public class Upmixer2chEventArgs : EventArgs
+    {
+        public ushort Mode { get; set; }
+    }
+
+    public class CurrentUpmixerEventArgs : EventArgs
+    {
+        public ushort Mode { get; set; }
+    }
+
+    public class SerialTXEventArgs : EventArgs
+    {
+        public string Message { get; set; }
+    }
+}

@@ -1,0 +1,203 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using ArcamDevice;
+using AVReceiver_Arcam_AVA35_IP;
+using AVReceiverSolution;
+using Crestron.RAD.Common.Enums;
+using Crestron.RAD.DeviceTypes.RADAVReceiver;
+using Xunit;
+
+namespace Tests
+{
+    public class ReceiverTests : IDisposable
+    {
+        private readonly string _address = Wait.NextAddress();
+        private readonly ArcamUnit _unit;
+        private readonly AVReceiver_Arcam_Receiver_IP _receiver = new AVReceiver_Arcam_Receiver_IP();
+        private readonly ConcurrentDictionary<AvrStateObjects, object> _state = new ConcurrentDictionary<AvrStateObjects, object>();
+
+        public ReceiverTests()
+        {
+            _unit = new ArcamUnit(_address);
+            _unit.Start();
+            _receiver.StateChanged += (state, value) => _state[state] = value;
+            _receiver.Initialize(new Crestron.SimplSharp.IPAddress(_address), 50000);
+            Wait.Until(() => _state.ContainsKey(AvrStateObjects.SurroundModeIs));
+        }
+
+        private AVRProtocol Protocol => (AVRProtocol)_receiver.DeviceProtocol;
+        private AAvrZone Zone2 => Protocol.AvrZoneData.AvrZone[0];
+        private Volume Volume => (Volume)_state[AvrStateObjects.MasterVolume];
+        private Audio Audio => (Audio)_state[AvrStateObjects.AudioSettings];
+        private SurroundMode Surround => (SurroundMode)_state[AvrStateObjects.SurroundModeIs];
+        private AudioConnections Input => ((AudioInput)_state[AvrStateObjects.SelectAudio]).AudioInputIs;
+
+        public void Dispose()
+        {
+            _receiver.Dispose();
+            _unit.Stop();
+        }
+
+        [Fact]
+        public void Connect_ReportsConnectionAndTheUnitsState()
+        {
+            Assert.True((bool)_state[AvrStateObjects.Connection]);
+            Assert.True(((Power)_state[AvrStateObjects.PowerState]).PowerIsOn);
+            Assert.Equal(30u, Volume.VolumeIs);
+            Assert.Equal(AudioConnections.HDMI1, Input);
+            Wait.Until(() => Zone2.VolumePercent == 20);
+        }
+
+        [Fact]
+        public void Power_OffAndOn()
+        {
+            Protocol.PowerOff();
+            Wait.Until(() => !((Power)_state[AvrStateObjects.PowerState]).PowerIsOn && _unit.State(1, 0x00)[0] == 0);
+            Protocol.PowerOn();
+            Wait.Until(() => ((Power)_state[AvrStateObjects.PowerState]).PowerIsOn);
+        }
+
+        [Fact]
+        public void Mute_OnOffAndToggle()
+        {
+            Protocol.MuteOn();
+            Wait.Until(() => Volume.MuteIsOn && _unit.State(1, 0x0E)[0] == 0);
+            Protocol.MuteOff();
+            Wait.Until(() => !Volume.MuteIsOn);
+            Protocol.Mute();
+            Wait.Until(() => Volume.MuteIsOn);
+        }
+
+        [Fact]
+        public void Volume_SetUpAndDown()
+        {
+            Protocol.SetVolume(40);
+            Wait.Until(() => Volume.VolumeIs == 40 && _unit.State(1, 0x0D)[0] == 40);
+            Protocol.PressVolumeUp();
+            Wait.Until(() => Volume.VolumeIs == 41);
+            Protocol.PressVolumeDown();
+            Wait.Until(() => Volume.VolumeIs == 40);
+        }
+
+        [Fact]
+        public void BassAndTreble_PercentToNegativeDbAndBack()
+        {
+            Protocol.SetBass(25);
+            Wait.Until(() => Audio.BassDbIs == "-6" && Audio.BassPercentIs == 25 && _unit.State(1, 0x36)[0] == 0x86);
+            Protocol.BassUp(CommandAction.Press);
+            Wait.Until(() => Audio.BassDbIs == "-5");
+            Protocol.SetTreble(75);
+            Protocol.TrebleDown(CommandAction.Press);
+            Wait.Until(() => Audio.TrebleDbIs == "5" && Audio.TreblePercentIs == 71);
+        }
+
+        [Fact]
+        public void SurroundMode_SelectAndCycle()
+        {
+            Protocol.ChangeSurroundMode(SurroundModeType.PRO_LOGIC_IIMOVIE);
+            Wait.Until(() => Surround.SurroundModeIs == SurroundModeType.PRO_LOGIC_IIMOVIE);
+            Protocol.SurroundModeCycle();
+            Wait.Until(() => Surround.SurroundModeStringIs == "Upmix51EFFECT");
+        }
+
+        [Fact]
+        public void Input_FeedbackNamesTheSelectedConnection()
+        {
+            Protocol.SetAudioInput(AudioConnections.HDMI2);
+            Wait.Until(() => Input == AudioConnections.HDMI2);
+            Protocol.SetVideoInput(VideoConnections.HDMISWINPUT3);
+            Wait.Until(() => Input == AudioConnections.HDMI3);
+        }
+
+        [Fact]
+        public void Zone2_ThroughTheOverrides()
+        {
+            Protocol.OverrideZonePowerOn(default);
+            Wait.Until(() => Zone2.PowerIsOn);
+            Protocol.OverrideZonePowerToggle(default);
+            Wait.Until(() => !Zone2.PowerIsOn);
+            Protocol.OverrideZoneMuteOn(default);
+            Wait.Until(() => Zone2.IsMuted);
+            Protocol.OverrideZoneMute(default);
+            Wait.Until(() => !Zone2.IsMuted);
+            Protocol.OverrideZoneSetVolume(default, 33);
+            Protocol.OverrideZoneVolumeUp(default, CommandAction.Press);
+            Wait.Until(() => Zone2.VolumePercent == 34);
+            Protocol.OverrideZoneSetVideoInputSource(default, VideoConnections.HDMISWINPUT5);
+            Wait.Until(() => _unit.State(2, 0x1D)[0] == 6 && _unit.State(1, 0x1D)[0] == 2);
+        }
+
+        [Fact]
+        public void ConsoleDebug_SetsWhatIsPrinted_AndKeepsItOnAnUnknownLevel()
+        {
+            TextWriter console = Console.Out;
+            StringWriter output = new StringWriter();
+            Console.SetOut(output);
+            Protocol.ConsoleCommand(new Crestron.SimplSharp.SimplSharpString("debug v"));
+            Protocol.ConsoleCommand(new Crestron.SimplSharp.SimplSharpString("debug x"));
+            Protocol.PowerOff();
+            Protocol.ConsoleCommand(new Crestron.SimplSharp.SimplSharpString("debug w"));
+            Protocol.PowerOn();
+            Console.SetOut(console);
+            Assert.Contains("usage: debug", output.ToString());
+            Assert.Contains("TX 21-01-08-02-10-7C-0D", output.ToString());
+            Assert.DoesNotContain("TX 21-01-08-02-10-7B-0D", output.ToString());
+        }
+
+        [Fact]
+        public void UnmappedSurroundModeOrInput_SendsNothing()
+        {
+            Protocol.ChangeSurroundMode((SurroundModeType)99);
+            Protocol.SetAudioInput((AudioConnections)99);
+            Protocol.PowerOff();
+            Wait.Until(() => _unit.State(1, 0x00)[0] == 0);
+            Assert.Equal(0, _unit.State(1, 0x10)[0]);
+            Assert.Equal(2, _unit.State(1, 0x1D)[0]);
+        }
+    }
+
+    public class ReceiverConnectionTests
+    {
+        private readonly string _address = Wait.NextAddress();
+        private readonly AVReceiver_Arcam_Receiver_IP _receiver = new AVReceiver_Arcam_Receiver_IP();
+        private readonly ConcurrentQueue<object> _feedback = new ConcurrentQueue<object>();
+
+        public ReceiverConnectionTests()
+        {
+            _receiver.StateChanged += (state, value) => _feedback.Enqueue(value);
+            _receiver.Initialize(new Crestron.SimplSharp.IPAddress(_address), 50000);
+        }
+
+        [Fact]
+        public void CommandsWhileDisconnectedAreDropped_AndTheDriverRetries()
+        {
+            ((AVRProtocol)_receiver.DeviceProtocol).PowerOff();
+            ArcamUnit unit = new ArcamUnit(_address);
+            unit.Start();
+            Wait.Until(() => _feedback.OfType<Power>().Any());
+            Assert.True(_feedback.OfType<Power>().Single().PowerIsOn);
+            _receiver.Dispose();
+            Wait.Until(() => _feedback.Last() is false);
+            unit.Stop();
+        }
+
+        [Fact]
+        public void FramesAreCutByLength_AndErrorAnswersRaiseNothing()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Parse(_address), 50000);
+            listener.Start();
+            using (TcpClient client = listener.AcceptTcpClient())
+            {
+                client.GetStream().Write(new byte[] { 0x21, 0x01, 0x0D, 0x00, 0x01 });
+                Thread.Sleep(100);
+                client.GetStream().Write(new byte[] { 0x0D, 0x0D, 0x21, 0x01, 0x00, 0x85, 0x01, 0x01, 0x0D, 0x21, 0x01, 0x00, 0x00, 0x01, 0x00, 0x0D });
+                Wait.Until(() => _feedback.OfType<Power>().Any());
+            }
+            Assert.Equal(13u, _feedback.OfType<Volume>().Single().VolumeIs);
+            Assert.False(_feedback.OfType<Power>().Single().PowerIsOn);
+            _receiver.Dispose();
+            listener.Stop();
+        }
+    }
+}
