@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 
 namespace Janus.Crestron.Arcam.AVA_AVP
@@ -16,6 +17,9 @@ namespace Janus.Crestron.Arcam.AVA_AVP
         private readonly ManualResetEvent _stop = new ManualResetEvent(false);
         private readonly List<byte> _received = new List<byte>();
         private readonly bool[] _powerOn = new bool[3];
+        private readonly Queue<byte> _nowPlayingRequests = new Queue<byte>();
+        private readonly string[] _nowPlaying = new string[3];
+        private static readonly string[] _bluetoothStates = { "Not connected", "Connected", "Playing SBC", "Playing AAC", "Playing aptX", "Playing aptX HD" };
         private string _ipAddress;
         private Thread _thread;
         private TcpClient _client;
@@ -30,8 +34,12 @@ namespace Janus.Crestron.Arcam.AVA_AVP
         public event EventHandler<TrebleEventArgs> TrebleChanged;
         public event EventHandler<Upmixer2chEventArgs> Upmixer2chChanged;
         public event EventHandler<CurrentUpmixerEventArgs> CurrentUpmixerChanged;
+        public event EventHandler<NowPlayingEventArgs> NowPlayingChanged;
+        public event EventHandler<NetPlaybackStatusEventArgs> NetPlaybackStatusChanged;
+        public event EventHandler<BluetoothEventArgs> BluetoothChanged;
 
         public bool Connected { get; private set; }
+        public ExtensionConfigChangedNotifier ExtensionConfigChangedNotifier { get; } = new ExtensionConfigChangedNotifier();
 
         public static AVASeries GetInstance(string ipAddress)
         {
@@ -82,6 +90,7 @@ namespace Janus.Crestron.Arcam.AVA_AVP
                         lock (_received)
                         {
                             _received.Clear();
+                            _nowPlayingRequests.Clear();
                         }
                         _setConnected(true);
                         _pollAll();
@@ -126,6 +135,9 @@ namespace Janus.Crestron.Arcam.AVA_AVP
             {
                 _send(1, command, 0xF0);
             }
+            PollNowPlaying(1);
+            PollNetPlaybackStatus();
+            PollBluetoothStatus();
         }
 
         public void Dispose()
@@ -146,13 +158,13 @@ namespace Janus.Crestron.Arcam.AVA_AVP
 
         #region Frames
 
-        private void _send(byte zone, byte command, params byte[] data)
+        private bool _send(byte zone, byte command, params byte[] data)
         {
             TcpClient client = _client;
             if (client == null || !Connected)
             {
                 DBG.w("Not connected, dropped command " + command.ToString("X2"));
-                return;
+                return false;
             }
             byte[] frame = new byte[data.Length + 5];
             frame[0] = 0x21;
@@ -168,10 +180,12 @@ namespace Janus.Crestron.Arcam.AVA_AVP
                 {
                     client.GetStream().Write(frame, 0, frame.Length);
                 }
+                return true;
             }
             catch (Exception ex)
             {
                 DBG.w("Send failed: " + ex.Message);
+                return false;
             }
         }
 
@@ -230,7 +244,13 @@ namespace Janus.Crestron.Arcam.AVA_AVP
                     MuteChanged?.Invoke(this, new MuteEventArgs { Zone = zone, IsMuted = (byte)(data[0] == 0 ? 1 : 0) });
                     break;
                 case 0x1D:
-                    InputChanged?.Invoke(this, new InputEventArgs { Zone = zone, Input = data[0] });
+                    InputChanged?.Invoke(this, new InputEventArgs
+                    {
+                        Zone = zone,
+                        Input = data[0],
+                        IsNetworkStreaming = (byte)(data[0] == (byte)InputSource.VTUNER || data[0] == (byte)InputSource.Spotify ? 1 : 0),
+                        IsBluetooth = (byte)(data[0] == (byte)InputSource.Bluetooth ? 1 : 0)
+                    });
                     break;
                 case 0x35:
                     TrebleChanged?.Invoke(this, new TrebleEventArgs { DbX10 = _decodeDb(data[0]) * 10 });
@@ -244,6 +264,36 @@ namespace Janus.Crestron.Arcam.AVA_AVP
                 case 0x11:
                     CurrentUpmixerChanged?.Invoke(this, new CurrentUpmixerEventArgs { Mode = data[0] });
                     break;
+                case 0x1C:
+                    NetPlaybackStatusChanged?.Invoke(this, new NetPlaybackStatusEventArgs { IsPlaying = (byte)(data[0] == 2 ? 1 : 0), IsPaused = (byte)(data[0] == 3 ? 1 : 0) });
+                    break;
+                case 0x50:
+                    BluetoothChanged?.Invoke(this, new BluetoothEventArgs { StatusText = _bluetoothStates[data[0]] });
+                    break;
+                case 0x64:
+                    _onNowPlaying(Encoding.ASCII.GetString(data));
+                    break;
+            }
+        }
+
+        // Now-playing answers do not say which field they hold: they come back in the order asked. One the unit
+        // sends by itself says that what plays has changed, so all three are asked for again.
+        private void _onNowPlaying(string text)
+        {
+            byte field;
+            lock (_received)
+            {
+                if (_nowPlayingRequests.Count == 0)
+                {
+                    PollNowPlaying(1);
+                    return;
+                }
+                field = _nowPlayingRequests.Dequeue();
+            }
+            _nowPlaying[field - 0xF0] = text;
+            if (field == 0xF2)
+            {
+                NowPlayingChanged?.Invoke(this, new NowPlayingEventArgs { Track = _nowPlaying[0], Artist = _nowPlaying[1], Album = _nowPlaying[2] });
             }
         }
 
@@ -310,6 +360,25 @@ namespace Janus.Crestron.Arcam.AVA_AVP
         public void IncrementTreble() { _send(1, 0x35, 0xF1); }
         public void DecrementTreble() { _send(1, 0x35, 0xF2); }
         public void SimulateIR(byte code) { _send(1, 0x08, 16, code); }
+        public void SetRoomEq(byte slot) { _send(1, 0x37, slot == 0 ? (byte)4 : slot); }
+        public void SetLipSyncMs(ushort ms) { _send(1, 0x40, (byte)(ms / 5)); }
+        public void PollInput(byte zone) { _send(zone, 0x1D, 0xF0); }
+        public void PollNetPlaybackStatus() { _send(1, 0x1C, 0xF0); }
+        public void PollBluetoothStatus() { _send(1, 0x50, 0xF0); }
+
+        public void PollNowPlaying(byte zone)
+        {
+            foreach (byte field in new byte[] { 0xF0, 0xF1, 0xF2 })
+            {
+                lock (_received)
+                {
+                    if (_send(zone, 0x64, field))
+                    {
+                        _nowPlayingRequests.Enqueue(field);
+                    }
+                }
+            }
+        }
 
         #endregion
     }

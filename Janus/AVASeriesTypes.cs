@@ -61,6 +61,8 @@ namespace Janus.Crestron.Arcam.AVA_AVP
     public class InputEventArgs : ZoneEventArgs
     {
         public ushort Input { get; set; }
+        public byte IsNetworkStreaming { get; set; }
+        public byte IsBluetooth { get; set; }
     }
 
     public class BassEventArgs : EventArgs
@@ -86,5 +88,48 @@ namespace Janus.Crestron.Arcam.AVA_AVP
     public class SerialTXEventArgs : EventArgs
     {
         public string Message { get; set; }
+    }
+
+    public class NowPlayingEventArgs : EventArgs
+    {
+        public string Track { get; set; }
+        public string Artist { get; set; }
+        public string Album { get; set; }
+    }
+
+    public class NetPlaybackStatusEventArgs : EventArgs
+    {
+        public byte IsPlaying { get; set; }
+        public byte IsPaused { get; set; }
+    }
+
+    public class BluetoothEventArgs : EventArgs
+    {
+        public string StatusText { get; set; }
+    }
+
+    public class UserAttributesEventArgs : EventArgs
+    {
+        public string attributeID;
+        public string stringAttributeValue;
+        public bool boolAttributeValue;
+        public ushort intAttributeValue;
+    }
+
+    public class ExtensionConfigChangedArgs : EventArgs
+    {
+        public string ChangeType { get; set; }
+        public string Content { get; set; }
+    }
+
+    // Hands the extension the translations ("Translations", JSON) or UI XML ("XML") that its configuration delivers.
+    public class ExtensionConfigChangedNotifier
+    {
+        public event EventHandler<ExtensionConfigChangedArgs> ExtensionConfigChanged;
+
+        public void Notify(string changeType, string content)
+        {
+            ExtensionConfigChanged?.Invoke(this, new ExtensionConfigChangedArgs { ChangeType = changeType, Content = content });
+        }
     }
 }

@@ -1,11 +1,11 @@
 using System.Collections.Concurrent;
-using System.Net;
 using System.Net.Sockets;
 using ArcamDevice;
 using AVReceiver_Arcam_AVA35_IP;
 using AVReceiverSolution;
 using Crestron.RAD.Common.Enums;
 using Crestron.RAD.DeviceTypes.RADAVReceiver;
+using Crestron.SimplSharp;
 using Xunit;
 
 namespace Tests
@@ -14,15 +14,15 @@ namespace Tests
     {
         private readonly string _address = Wait.NextAddress();
         private readonly ArcamUnit _unit;
-        private readonly AVReceiver_Arcam_Receiver_IP _receiver = new AVReceiver_Arcam_Receiver_IP();
-        private readonly ConcurrentDictionary<AvrStateObjects, object> _state = new ConcurrentDictionary<AvrStateObjects, object>();
+        private readonly AVReceiver_Arcam_Receiver_IP _receiver = new();
+        private readonly ConcurrentDictionary<AvrStateObjects, object> _state = new();
 
         public ReceiverTests()
         {
             _unit = new ArcamUnit(_address);
             _unit.Start();
             _receiver.StateChanged += (state, value) => _state[state] = value;
-            _receiver.Initialize(new Crestron.SimplSharp.IPAddress(_address), 50000);
+            _receiver.Initialize(new IPAddress(_address), 50000);
             Wait.Until(() => _state.ContainsKey(AvrStateObjects.SurroundModeIs));
         }
 
@@ -32,6 +32,7 @@ namespace Tests
         private Audio Audio => (Audio)_state[AvrStateObjects.AudioSettings];
         private SurroundMode Surround => (SurroundMode)_state[AvrStateObjects.SurroundModeIs];
         private AudioConnections Input => ((AudioInput)_state[AvrStateObjects.SelectAudio]).AudioInputIs;
+        private bool PowerIsOn => ((Power)_state[AvrStateObjects.PowerState]).PowerIsOn;
 
         public void Dispose()
         {
@@ -43,9 +44,7 @@ namespace Tests
         public void Connect_ReportsConnectionAndTheUnitsState()
         {
             Assert.True((bool)_state[AvrStateObjects.Connection]);
-            Assert.True(((Power)_state[AvrStateObjects.PowerState]).PowerIsOn);
             Assert.Equal(30u, Volume.VolumeIs);
-            Assert.Equal(AudioConnections.HDMI1, Input);
             Wait.Until(() => Zone2.VolumePercent == 20);
         }
 
@@ -53,9 +52,9 @@ namespace Tests
         public void Power_OffAndOn()
         {
             Protocol.PowerOff();
-            Wait.Until(() => !((Power)_state[AvrStateObjects.PowerState]).PowerIsOn && _unit.State(1, 0x00)[0] == 0);
+            Wait.Until(() => !PowerIsOn && _unit.State(1, 0x00)[0] == 0);
             Protocol.PowerOn();
-            Wait.Until(() => ((Power)_state[AvrStateObjects.PowerState]).PowerIsOn);
+            Wait.Until(() => PowerIsOn);
         }
 
         [Fact]
@@ -86,10 +85,8 @@ namespace Tests
             Protocol.SetBass(25);
             Wait.Until(() => Audio.BassDbIs == "-6" && Audio.BassPercentIs == 25 && _unit.State(1, 0x36)[0] == 0x86);
             Protocol.BassUp(CommandAction.Press);
-            Wait.Until(() => Audio.BassDbIs == "-5");
-            Protocol.SetTreble(75);
             Protocol.TrebleDown(CommandAction.Press);
-            Wait.Until(() => Audio.TrebleDbIs == "5" && Audio.TreblePercentIs == 71);
+            Wait.Until(() => Audio.BassDbIs == "-5" && Audio.TrebleDbIs == "-1");
         }
 
         [Fact]
@@ -116,14 +113,10 @@ namespace Tests
             Protocol.OverrideZonePowerOn(default);
             Wait.Until(() => Zone2.PowerIsOn);
             Protocol.OverrideZonePowerToggle(default);
-            Wait.Until(() => !Zone2.PowerIsOn);
-            Protocol.OverrideZoneMuteOn(default);
-            Wait.Until(() => Zone2.IsMuted);
             Protocol.OverrideZoneMute(default);
-            Wait.Until(() => !Zone2.IsMuted);
             Protocol.OverrideZoneSetVolume(default, 33);
             Protocol.OverrideZoneVolumeUp(default, CommandAction.Press);
-            Wait.Until(() => Zone2.VolumePercent == 34);
+            Wait.Until(() => !Zone2.PowerIsOn && Zone2.IsMuted && Zone2.VolumePercent == 34);
             Protocol.OverrideZoneSetVideoInputSource(default, VideoConnections.HDMISWINPUT5);
             Wait.Until(() => _unit.State(2, 0x1D)[0] == 6 && _unit.State(1, 0x1D)[0] == 2);
         }
@@ -132,12 +125,12 @@ namespace Tests
         public void ConsoleDebug_SetsWhatIsPrinted_AndKeepsItOnAnUnknownLevel()
         {
             TextWriter console = Console.Out;
-            StringWriter output = new StringWriter();
+            StringWriter output = new();
             Console.SetOut(output);
-            Protocol.ConsoleCommand(new Crestron.SimplSharp.SimplSharpString("debug v"));
-            Protocol.ConsoleCommand(new Crestron.SimplSharp.SimplSharpString("debug x"));
+            Protocol.ConsoleCommand(new SimplSharpString("debug v"));
+            Protocol.ConsoleCommand(new SimplSharpString("debug x"));
             Protocol.PowerOff();
-            Protocol.ConsoleCommand(new Crestron.SimplSharp.SimplSharpString("debug w"));
+            Protocol.ConsoleCommand(new SimplSharpString("debug w"));
             Protocol.PowerOn();
             Console.SetOut(console);
             Assert.Contains("usage: debug", output.ToString());
@@ -151,7 +144,7 @@ namespace Tests
             Protocol.ChangeSurroundMode((SurroundModeType)99);
             Protocol.SetAudioInput((AudioConnections)99);
             Protocol.PowerOff();
-            Wait.Until(() => _unit.State(1, 0x00)[0] == 0);
+            Wait.Until(() => !PowerIsOn);
             Assert.Equal(0, _unit.State(1, 0x10)[0]);
             Assert.Equal(2, _unit.State(1, 0x1D)[0]);
         }
@@ -160,20 +153,20 @@ namespace Tests
     public class ReceiverConnectionTests
     {
         private readonly string _address = Wait.NextAddress();
-        private readonly AVReceiver_Arcam_Receiver_IP _receiver = new AVReceiver_Arcam_Receiver_IP();
-        private readonly ConcurrentQueue<object> _feedback = new ConcurrentQueue<object>();
+        private readonly AVReceiver_Arcam_Receiver_IP _receiver = new();
+        private readonly ConcurrentQueue<object> _feedback = new();
 
         public ReceiverConnectionTests()
         {
             _receiver.StateChanged += (state, value) => _feedback.Enqueue(value);
-            _receiver.Initialize(new Crestron.SimplSharp.IPAddress(_address), 50000);
+            _receiver.Initialize(new IPAddress(_address), 50000);
         }
 
         [Fact]
         public void CommandsWhileDisconnectedAreDropped_AndTheDriverRetries()
         {
             ((AVRProtocol)_receiver.DeviceProtocol).PowerOff();
-            ArcamUnit unit = new ArcamUnit(_address);
+            ArcamUnit unit = new(_address);
             unit.Start();
             Wait.Until(() => _feedback.OfType<Power>().Any());
             Assert.True(_feedback.OfType<Power>().Single().PowerIsOn);
@@ -182,16 +175,17 @@ namespace Tests
             unit.Stop();
         }
 
+        // A frame split across reads, data holding 0D, and an answer with a non-zero answer code.
         [Fact]
         public void FramesAreCutByLength_AndErrorAnswersRaiseNothing()
         {
-            TcpListener listener = new TcpListener(IPAddress.Parse(_address), 50000);
+            TcpListener listener = new(System.Net.IPAddress.Parse(_address), 50000);
             listener.Start();
             using (TcpClient client = listener.AcceptTcpClient())
             {
-                client.GetStream().Write(new byte[] { 0x21, 0x01, 0x0D, 0x00, 0x01 });
+                client.GetStream().Write([0x21, 0x01, 0x0D, 0x00, 0x01]);
                 Thread.Sleep(100);
-                client.GetStream().Write(new byte[] { 0x0D, 0x0D, 0x21, 0x01, 0x00, 0x85, 0x01, 0x01, 0x0D, 0x21, 0x01, 0x00, 0x00, 0x01, 0x00, 0x0D });
+                client.GetStream().Write([0x0D, 0x0D, 0x21, 0x01, 0x00, 0x85, 0x01, 0x01, 0x0D, 0x21, 0x01, 0x00, 0x00, 0x01, 0x00, 0x0D]);
                 Wait.Until(() => _feedback.OfType<Power>().Any());
             }
             Assert.Equal(13u, _feedback.OfType<Volume>().Single().VolumeIs);

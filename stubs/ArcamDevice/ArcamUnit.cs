@@ -1,6 +1,7 @@
 // Stand-in for the Arcam unit (AVA35, ID500, Radia): keeps real state and answers the frames of arcam-protocol.md.
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 
 namespace ArcamDevice
 {
@@ -9,14 +10,16 @@ namespace ArcamDevice
         private const int UpmixerModes = 11;
 
         private readonly TcpListener _listener;
-        private readonly List<NetworkStream> _clients = new List<NetworkStream>();
-        private readonly Dictionary<(byte Zone, byte Command), byte[]> _state = new Dictionary<(byte, byte), byte[]>
+        private readonly List<NetworkStream> _clients = new();
+        private readonly Dictionary<(byte Zone, byte Command), byte[]> _state = new()
         {
-            { (1, 0x00), new byte[] { 1 } }, { (1, 0x0D), new byte[] { 30 } }, { (1, 0x0E), new byte[] { 1 } }, { (1, 0x1D), new byte[] { 2 } },
-            { (2, 0x00), new byte[] { 0 } }, { (2, 0x0D), new byte[] { 20 } }, { (2, 0x0E), new byte[] { 1 } }, { (2, 0x1D), new byte[] { 1 } },
-            { (1, 0x35), new byte[] { 0 } }, { (1, 0x36), new byte[] { 0 } }, { (1, 0x10), new byte[] { 0 } }, { (1, 0x11), new byte[] { 0 } },
-            { (1, 0x37), new byte[] { 0 } }, { (1, 0x40), new byte[] { 0 } },
+            { (1, 0x00), [1] }, { (1, 0x0D), [30] }, { (1, 0x0E), [1] }, { (1, 0x1D), [2] },
+            { (2, 0x00), [0] }, { (2, 0x0D), [20] }, { (2, 0x0E), [1] }, { (2, 0x1D), [1] },
+            { (1, 0x35), [0] }, { (1, 0x36), [0] }, { (1, 0x10), [0] }, { (1, 0x11), [0] },
+            { (1, 0x37), [0] }, { (1, 0x40), [0] }, { (1, 0x1C), [0] }, { (1, 0x50), [0] },
         };
+        private readonly string[] _nowPlaying = { "", "", "" };
+        private readonly Dictionary<string, byte> _typedCommands = new() { { "playback", 0x1C }, { "bluetooth", 0x50 }, { "source", 0x1D } };
 
         public ArcamUnit(string address)
         {
@@ -28,6 +31,30 @@ namespace ArcamDevice
             lock (_state)
             {
                 return _state[(zone, command)];
+            }
+        }
+
+        // Lines typed on the stand-in change what it plays.
+        public void Type(string line)
+        {
+            string[] words = line.Split(' ', 2);
+            string text = words.Length > 1 ? words[1] : "";
+            int field = Array.IndexOf(new[] { "track", "artist", "album" }, words[0]);
+            lock (_state)
+            {
+                if (field >= 0)
+                {
+                    _nowPlaying[field] = text;
+                    _broadcast(1, 0x64, Encoding.ASCII.GetBytes(_nowPlaying[0]));
+                }
+                else if (_typedCommands.TryGetValue(words[0], out byte command) && byte.TryParse(text, out byte value))
+                {
+                    _change(1, command, command == 0x50 ? [value, .. Encoding.ASCII.GetBytes(_nowPlaying[0])] : [value]);
+                }
+                else
+                {
+                    Console.WriteLine("track|artist|album TEXT, playback 0-3, bluetooth 0-5, source INPUT");
+                }
             }
         }
 
@@ -68,7 +95,7 @@ namespace ArcamDevice
             {
                 _clients.Add(stream);
             }
-            List<byte> pending = new List<byte>();
+            List<byte> pending = new();
             byte[] buffer = new byte[1024];
             try
             {
@@ -80,7 +107,10 @@ namespace ArcamDevice
                     {
                         byte[] frame = pending.Take(pending[3] + 5).ToArray();
                         pending.RemoveRange(0, frame.Length);
-                        _handle(stream, frame[1], frame[2], frame[4..^1]);
+                        lock (_state)
+                        {
+                            _handle(stream, frame[1], frame[2], frame[4..^1]);
+                        }
                     }
                 }
             }
@@ -97,14 +127,6 @@ namespace ArcamDevice
         private void _handle(NetworkStream client, byte zone, byte command, byte[] data)
         {
             Console.WriteLine($"zone {zone} command {command:X2} data {BitConverter.ToString(data)}");
-            lock (_state)
-            {
-                _handleLocked(client, zone, command, data);
-            }
-        }
-
-        private void _handleLocked(NetworkStream client, byte zone, byte command, byte[] data)
-        {
             if (data.Length == 0)
             {
                 _answer(client, zone, command, 0x86, data);
@@ -113,6 +135,10 @@ namespace ArcamDevice
             {
                 _answer(client, zone, command, 0x00, data);
                 _rc5(data[0], data[1]);
+            }
+            else if (command == 0x64 && data[0] >= 0xF0 && data[0] <= 0xF2)
+            {
+                _answer(client, zone, command, 0x00, Encoding.ASCII.GetBytes(_nowPlaying[data[0] - 0xF0]));
             }
             else if (!_state.ContainsKey((zone, command)))
             {
@@ -144,13 +170,13 @@ namespace ArcamDevice
                 case 0x10:
                 case 0x1D:
                 case 0x40 when value <= 0x32:
-                    return new[] { value };
+                    return [value];
                 case 0x37 when value >= 1 && value <= 4:
-                    return new[] { (byte)(value % 4) };
+                    return [(byte)(value % 4)];
                 case 0x35:
                 case 0x36:
                     int db = value == 0xF1 ? _decode(old) + 1 : value == 0xF2 ? _decode(old) - 1 : _decode(value);
-                    return new[] { _encode(Math.Clamp(db, -12, 12)) };
+                    return [_encode(Math.Clamp(db, -12, 12))];
                 default:
                     return null;
             }
@@ -168,24 +194,24 @@ namespace ArcamDevice
             {
                 case (16, 123) or (23, 123):
                 case (16, 124) or (23, 124):
-                    _change(zone, 0x00, new[] { key == 123 ? (byte)1 : (byte)0 });
+                    _change(zone, 0x00, [key == 123 ? (byte)1 : (byte)0]);
                     break;
                 case (16, 13) or (23, 3):
-                    _change(zone, 0x0E, new[] { (byte)(State(zone, 0x0E)[0] ^ 1) });
+                    _change(zone, 0x0E, [(byte)(State(zone, 0x0E)[0] ^ 1)]);
                     break;
                 case (16, 26) or (23, 4):
                 case (16, 120) or (23, 5):
-                    _change(zone, 0x0E, new[] { key == 26 || key == 4 ? (byte)0 : (byte)1 });
+                    _change(zone, 0x0E, [key == 26 || key == 4 ? (byte)0 : (byte)1]);
                     break;
                 case (16, 16) or (23, 1):
-                    _change(zone, 0x0D, new[] { (byte)Math.Min(volume + 1, 99) });
+                    _change(zone, 0x0D, [(byte)Math.Min(volume + 1, 99)]);
                     break;
                 case (16, 17) or (23, 2):
-                    _change(zone, 0x0D, new[] { (byte)Math.Max(volume - 1, 0) });
+                    _change(zone, 0x0D, [(byte)Math.Max(volume - 1, 0)]);
                     break;
                 case (16, 32):
                     byte mode = (byte)((State(1, 0x10)[0] + 1) % UpmixerModes);
-                    _change(1, 0x10, new[] { mode });
+                    _change(1, 0x10, [mode]);
                     break;
             }
         }
@@ -193,14 +219,16 @@ namespace ArcamDevice
         // A state change goes to every client, the one that asked for it included.
         private void _change(byte zone, byte command, byte[] value)
         {
-            lock (_state)
+            _state[(zone, command)] = value;
+            _broadcast(zone, command, value);
+            if (command == 0x10)
             {
-                _state[(zone, command)] = value;
-                if (command == 0x10)
-                {
-                    _state[(1, 0x11)] = value;
-                }
+                _change(1, 0x11, value);
             }
+        }
+
+        private void _broadcast(byte zone, byte command, byte[] value)
+        {
             List<NetworkStream> clients;
             lock (_clients)
             {
@@ -209,10 +237,6 @@ namespace ArcamDevice
             foreach (NetworkStream client in clients)
             {
                 _answer(client, zone, command, 0x00, value);
-                if (command == 0x10)
-                {
-                    _answer(client, 1, 0x11, 0x00, value);
-                }
             }
         }
 

@@ -3,8 +3,10 @@ using ArcamDevice;
 
 ArcamUnit unit = new ArcamUnit(args.Length > 0 ? args[0] : "127.0.0.1");
 unit.Start();
-Console.WriteLine("Arcam stand-in listening; Ctrl+C ends it");
-while (Console.ReadLine() != null)
+Console.WriteLine("Arcam stand-in listening on port 50000");
+string? line;
+while ((line = Console.ReadLine()) != null)
 {
+    unit.Type(line);
 }
 Thread.Sleep(Timeout.Infinite);

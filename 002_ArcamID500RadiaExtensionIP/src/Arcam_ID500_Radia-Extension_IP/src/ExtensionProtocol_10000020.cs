@@ -1,5 +1,4 @@
 using Crestron.RAD.Common.BasicDriver;
-using Crestron.RAD.Common.Logging;
 using Crestron.RAD.Common.Transports;
 using Crestron.SimplSharp;
 using System;

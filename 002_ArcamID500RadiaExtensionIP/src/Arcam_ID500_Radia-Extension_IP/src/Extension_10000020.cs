@@ -4,27 +4,17 @@ using System.Linq;
 using Crestron;
 using Crestron.RAD.Common.Attributes.Programming;
 using Crestron.RAD.Common.BasicDriver;
-using Crestron.RAD.Common.BasicDriver.Attributes;
-using Crestron.RAD.Common.Config;
 using Crestron.RAD.Common.Enums;
-using Crestron.RAD.Common.ExtensionSolution;
 using Crestron.RAD.Common.Interfaces;
-using Crestron.RAD.Common.Logging;
 using Crestron.RAD.Common.Transports;
 using Crestron.SimplSharp;
-using Crestron.SimplSharp.CrestronIO;
-using Crestron.RAD.Programming.SPlusBridge;
 using Janus.Crestron.Arcam.AVA_AVP;
-using Crestron.RAD.Common.Events;
 using Crestron.RAD.Common;
-using Crestron.RAD.Common.Enums.Receiver;
 using Janus.CrestronHome;
 using Janus.ExtensionUI;
 using Newtonsoft.Json;
 using Janus.Crestron.Common;
-using Janus.CrestronHomeNoLibs;
 using Janus.Debug;
-using Crestron.RAD.Common.DriverWrappers;
 
 namespace ExtensionSolution
 {
@@ -303,6 +293,7 @@ namespace ExtensionSolution
             _nowPlayingDisplay.Line1Label = string.IsNullOrEmpty(_nowPlayingTrack) ? "-" : _nowPlayingTrack;
             _nowPlayingDisplay.Line2Label = combined;
             _nowPlayingDisplay.Line3Label = _netPlaybackStatusText;
+            if (_uiBound) Commit();
         }
 
         private void _updateBtDisplay()
@@ -310,6 +301,7 @@ namespace ExtensionSolution
             if (_btDisplay == null) return;
             _btDisplay.Line1Label = _btStatusText;
             _btDisplay.Line2Label = string.IsNullOrEmpty(_nowPlayingTrack) ? "-" : _nowPlayingTrack;
+            if (_uiBound) Commit();
         }
 
         private void _updateSourceVisibility()

@@ -1,15 +1,10 @@
 using Crestron.RAD.Common.Attributes.Programming;
-using Crestron.RAD.Common.ExtensionSolution;
 using Crestron.RAD.Common.Enums;
 using Crestron.RAD.Common.Transports;
 using Crestron.RAD.Common.Interfaces;
 using Crestron.SimplSharp;
-using Crestron.RAD.Programming.SPlusBridge;
-using Crestron.RAD.Common.Events;
 using Crestron.RAD.Common;
-using Crestron.RAD.Common.Enums.Receiver;
 using Janus.ExtensionUI;
-using Crestron.RAD.Common.Config;
 
 
 namespace Janus.Crestron.Arcam.Radia
