@@ -65,24 +65,30 @@ namespace Janus.Crestron.Arcam.AVA_AVP
         public byte IsBluetooth { get; set; }
     }
 
-    public class BassEventArgs : EventArgs
+    public class ToneEventArgs : EventArgs
     {
         public int DbX10 { get; set; }
     }
 
-    public class TrebleEventArgs : EventArgs
+    public class BassEventArgs : ToneEventArgs
     {
-        public int DbX10 { get; set; }
     }
 
-    public class Upmixer2chEventArgs : EventArgs
+    public class TrebleEventArgs : ToneEventArgs
+    {
+    }
+
+    public class UpmixerEventArgs : EventArgs
     {
         public ushort Mode { get; set; }
     }
 
-    public class CurrentUpmixerEventArgs : EventArgs
+    public class Upmixer2chEventArgs : UpmixerEventArgs
     {
-        public ushort Mode { get; set; }
+    }
+
+    public class CurrentUpmixerEventArgs : UpmixerEventArgs
+    {
     }
 
     public class SerialTXEventArgs : EventArgs
