@@ -37,6 +37,7 @@ namespace Janus.Crestron.Arcam.AVA_AVP
         public event EventHandler<NowPlayingEventArgs> NowPlayingChanged;
         public event EventHandler<NetPlaybackStatusEventArgs> NetPlaybackStatusChanged;
         public event EventHandler<BluetoothEventArgs> BluetoothChanged;
+        public event EventHandler<SerialTXEventArgs> SerialTX;
 
         public bool Connected { get; private set; }
         public ExtensionConfigChangedNotifier ExtensionConfigChangedNotifier { get; } = new ExtensionConfigChangedNotifier();
@@ -161,7 +162,8 @@ namespace Janus.Crestron.Arcam.AVA_AVP
         private bool _send(byte zone, byte command, params byte[] data)
         {
             TcpClient client = _client;
-            if (client == null || !Connected)
+            EventHandler<SerialTXEventArgs> serialTx = SerialTX;
+            if (serialTx == null && (client == null || !Connected))
             {
                 DBG.w("Not connected, dropped command " + command.ToString("X2"));
                 return false;
@@ -174,6 +176,11 @@ namespace Janus.Crestron.Arcam.AVA_AVP
             data.CopyTo(frame, 4);
             frame[frame.Length - 1] = 0x0D;
             DBG.v("TX " + BitConverter.ToString(frame));
+            if (serialTx != null)
+            {
+                serialTx(this, new SerialTXEventArgs { Message = Encoding.GetEncoding(28591).GetString(frame) });
+                return true;
+            }
             try
             {
                 lock (client)

@@ -23,7 +23,7 @@ namespace Tests
             _unit.Start();
             _extension.PropertyChanged += (key, value) => _properties.Enqueue(new(key, value));
             _extension.Initialize(new Crestron.SimplSharp.IPAddress(_address), 50000);
-            Wait.Until(() => Property("BtDisplay.Line1Label") != null);
+            Wait.Until(() => Property("BtDisplay.Line1Label") is "Not connected");
         }
 
         private object? Property(string key) => _properties.LastOrDefault(property => property.Key == key).Value;

@@ -4,6 +4,8 @@ using ArcamDevice;
 using AVReceiver_Arcam_AVA35_IP;
 using AVReceiverSolution;
 using Crestron.RAD.Common.Enums;
+using Crestron.RAD.Common.Interfaces;
+using Crestron.RAD.Common.Transports;
 using Crestron.RAD.DeviceTypes.RADAVReceiver;
 using Crestron.SimplSharp;
 using Xunit;
@@ -192,6 +194,27 @@ namespace Tests
             Assert.False(_feedback.OfType<Power>().Single().PowerIsOn);
             _receiver.Dispose();
             listener.Stop();
+        }
+    }
+
+    public class ReceiverSerialTests : SimplTransport, IComPort
+    {
+        private readonly List<string> _sent = new();
+
+        public override void Send(string message, object options) => _sent.Add("SIMPL " + message);
+
+        void IComPort.Send(string message) => _sent.Add("COM " + message);
+
+        [Fact]
+        public void SerialCommands_ReachTheSimplTransportOrTheComPort()
+        {
+            AVRProtocol simpl = new(this, 1);
+            AVRProtocol com = new(new SimplTransport(), 1, this);
+            simpl.Initialize(null);
+            com.Initialize(null);
+            simpl.PowerOn();
+            com.SetVolume(40);
+            Assert.Equal(["SIMPL \x21\x01\x08\x02\x10\x7B\x0D", "COM \x21\x01\x0D\x01\x28\x0D"], _sent);
         }
     }
 }

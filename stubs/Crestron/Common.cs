@@ -78,6 +78,7 @@ namespace Crestron.RAD.Common.Interfaces
 
     public interface IComPort
     {
+        void Send(string message);
     }
 }
 
@@ -90,7 +91,7 @@ namespace Crestron.RAD.Common.Transports
 
     public class SimplTransport : ISerialTransport
     {
-        public void Send(string message, object options)
+        public virtual void Send(string message, object options)
         {
         }
 

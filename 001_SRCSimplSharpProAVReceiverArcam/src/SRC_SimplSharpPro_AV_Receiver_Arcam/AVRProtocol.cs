@@ -170,6 +170,7 @@ namespace AVReceiverSolution
             else
             {
                 RxOut += _serialRXData;
+                _instance.SerialTX += _serialTxData;
                 IsConnected = true;
                 ConnectionChanged(true);
             }
@@ -177,10 +178,14 @@ namespace AVReceiverSolution
 
         private void _serialTxData(object sender, SerialTXEventArgs e)
         {
-            // Forwards non-empty outgoing messages to the SIMPL transport.
+            // Forwards non-empty outgoing messages to the SIMPL transport or the COM port.
             if (_simplComPort != null && !String.IsNullOrEmpty(e.Message.ToString()))
             {
                 _simplComPort.Send(e.Message.ToString(), null);
+            }
+            else if (_comPort != null)
+            {
+                _comPort.Send(e.Message.ToString());
             }
         }
 
