@@ -179,13 +179,13 @@ namespace AVReceiverSolution
         private void _serialTxData(object sender, SerialTXEventArgs e)
         {
             // Forwards non-empty outgoing messages to the SIMPL transport or the COM port.
-            if (_simplComPort != null && !String.IsNullOrEmpty(e.Message.ToString()))
+            if (_simplComPort != null && !String.IsNullOrEmpty(e.Message))
             {
-                _simplComPort.Send(e.Message.ToString(), null);
+                _simplComPort.Send(e.Message, null);
             }
             else if (_comPort != null)
             {
-                _comPort.Send(e.Message.ToString());
+                _comPort.Send(e.Message);
             }
         }
 
@@ -253,7 +253,7 @@ namespace AVReceiverSolution
             {
                 try
                 {
-                    _zone2.VolumePercent = (uint)args.NativeLevel;
+                    _zone2.VolumePercent = args.NativeLevel;
                 }
                 catch
                 {
@@ -310,12 +310,12 @@ namespace AVReceiverSolution
         // Both upmixer notifications drive the SurroundModeIs feedback.
         private void _onUpmixer2chChanged(object sender, Upmixer2chEventArgs args)
         {
-            _fireSurroundMode((UpmixerMode)(byte)args.Mode);
+            _fireSurroundMode((UpmixerMode)args.Mode);
         }
 
         private void _onCurrentUpmixerChanged(object sender, CurrentUpmixerEventArgs args)
         {
-            _fireSurroundMode((UpmixerMode)(byte)args.Mode);
+            _fireSurroundMode((UpmixerMode)args.Mode);
         }
 
         private void _fireSurroundMode(UpmixerMode upmixerMode)

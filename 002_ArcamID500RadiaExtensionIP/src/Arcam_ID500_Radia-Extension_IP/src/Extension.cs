@@ -93,7 +93,7 @@ namespace ExtensionSolution
 			driver.UserAttributeChanged += onUserAttributeChanged;
 
             //Kick off the connection now that we have all of the configuration values.
-			_instance.CreateTCPConnection(ipAddressString, (ushort)50000);
+			_instance.CreateTCPConnection(ipAddressString, 50000);
 
             // Wire now-playing / source events from the library into the home page display
             _instance.NowPlayingChanged            -= _onNowPlayingChanged;
@@ -119,7 +119,7 @@ namespace ExtensionSolution
 
         public void ConsoleCommand(string cmd)
         {
-            String[] splitCmd = cmd.ToString().Split(' ');
+            String[] splitCmd = cmd.Split(' ');
 
             if (splitCmd[0].ToLower().Contains("debug"))
             {
