@@ -146,10 +146,10 @@ namespace Crestron.RAD.DeviceTypes.RADAVReceiver
         public virtual void PressVolumeUp() { }
         public virtual void PressVolumeDown() { }
         public virtual void ReleaseVolume() { }
-        public virtual void SetBass(int action) { }
+        public virtual void SetBass(int percent) { }
         public virtual void BassUp(CommandAction action) { }
         public virtual void BassDown(CommandAction action) { }
-        public virtual void SetTreble(int action) { }
+        public virtual void SetTreble(int percent) { }
         public virtual void TrebleUp(CommandAction action) { }
         public virtual void TrebleDown(CommandAction action) { }
         public virtual void ChangeSurroundMode(SurroundModeType type) { }

@@ -362,11 +362,11 @@ namespace AVReceiverSolution
 
         // Crestron bass/treble are integer percents (50 = 0dB, 0 = -12dB, 100 = +12dB).
         // Convert to dB and call Arcam's SetBassDb/SetTrebleDb directly.
-        public override void SetBass(int action) {  _instance.SetBassDb(_percentTodB(action)); base.SetBass(action); }
+        public override void SetBass(int percent) {  _instance.SetBassDb(_percentTodB(percent)); base.SetBass(percent); }
         public override void BassUp(CommandAction action)   { _instance.IncrementBass();   base.BassUp(action);   }
         public override void BassDown(CommandAction action) { _instance.DecrementBass();   base.BassDown(action); }
 
-        public override void SetTreble(int action) { _instance.SetTrebleDb(_percentTodB(action)); base.SetTreble(action); }
+        public override void SetTreble(int percent) { _instance.SetTrebleDb(_percentTodB(percent)); base.SetTreble(percent); }
         public override void TrebleUp(CommandAction action)   { _instance.IncrementTreble();   base.TrebleUp(action);   }
         public override void TrebleDown(CommandAction action) { _instance.DecrementTreble();   base.TrebleDown(action); }
 

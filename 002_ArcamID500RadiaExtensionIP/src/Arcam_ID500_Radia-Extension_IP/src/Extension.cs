@@ -77,8 +77,8 @@ namespace ExtensionSolution
 		public void Initialize(IPAddress ipAddress, int port)
 		{
 			this.ConnectionTransport = new GenericTransport();
-			ExtensionProtocol driver = new ExtensionProtocol(this.ConnectionTransport, this.Id);
-            this.DeviceProtocol = driver;
+			ExtensionProtocol protocol = new ExtensionProtocol(this.ConnectionTransport, this.Id);
+            this.DeviceProtocol = protocol;
             this.DeviceProtocol.Initialize(this.DriverData);
 
 			string ipAddressString = ipAddress.ToString();
@@ -90,7 +90,7 @@ namespace ExtensionSolution
             _instance.ExtensionConfigChangedNotifier.ExtensionConfigChanged -= _onExtensionConfigChanged;
             _instance.ExtensionConfigChangedNotifier.ExtensionConfigChanged += _onExtensionConfigChanged;
 
-			driver.UserAttributeChanged += onUserAttributeChanged;
+			protocol.UserAttributeChanged += onUserAttributeChanged;
 
             //Kick off the connection now that we have all of the configuration values.
 			_instance.CreateTCPConnection(ipAddressString, 50000);
