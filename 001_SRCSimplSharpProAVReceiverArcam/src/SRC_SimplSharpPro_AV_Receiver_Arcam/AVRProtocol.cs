@@ -276,7 +276,7 @@ namespace AVReceiverSolution
             }
             else
             {
-                DBG.d("Zone2 input feedback not yet wired - see TODO");
+                DBG.d("Zone2 input feedback not yet wired");
             }
         }
 
